@@ -12,7 +12,8 @@ namespace PrilaVia
         CustomInstall,
         User,
         UserAdministrator,
-        LocalService
+        LocalService,
+        MilelixDesk
     }
 
     internal sealed class MilelixDataRoot

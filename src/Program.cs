@@ -51,7 +51,7 @@ namespace PrilaVia
             Task<List<ReachProbe>> https = Task.Factory.StartNew<List<ReachProbe>>(
                 delegate
                 {
-                    return NativeServerReach.ProbeAll(MilelixLocalFilter.HttpsTargets
+                    return NativeServerReach.ProbeAll(MilelixNetworkSettings.HttpsTargets
                         .Select(delegate(string t)
                         {
                             // The port follows the last colon, so "example.com:443" gives host
@@ -619,5 +619,26 @@ namespace PrilaVia
         /// but the symptom was seen.
         /// </summary>
         internal bool Applies { get { return ChosenDown && (Gate == CardVersionGate.Affected || (Gate == CardVersionGate.Unknown && Symptom)); } }
+    }
+}
+
+namespace PrilaVia
+{
+    static class Program
+    {
+        /// <summary>
+        /// The elevated finish helper and the incoming reset start without the main window; anything
+        /// else opens it.
+        /// </summary>
+        [STAThread]
+        static int Main(string[] args)
+        {
+            if (args.Contains(MilelixFinishStep.ElevatedArgument)) return MilelixFinishStep.RunElevatedHelper(args);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            if (args.Contains(MilelixIncomingLimits.ResetArgument)) return DiagnosticForm.ResetIncomingAlone();
+            Application.Run(new DiagnosticForm());
+            return 0;
+        }
     }
 }
