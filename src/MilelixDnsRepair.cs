@@ -92,7 +92,7 @@ namespace PrilaVia
             if (adapter == null) throw new ArgumentException("کارت شبکه انتخاب نشده است.");
             if (HasBackup) throw new InvalidOperationException("تغییر قبلی هنوز فعال است؛ اول آن را بازگردانید.");
             Save(new MilelixDnsSnapshot { Kind = "dns", AdapterId = adapter.Id, Before = adapter.Manual, Applied = servers, ExpectedDnsAddress = MilelixDnsProbe.Expected }, adapter.Index);
-            Apply(adapter.Index, servers, log);
+            Changing(() => Apply(adapter.Index, servers, log));
         }
 
         static void Apply(int index, string[] servers, Action<string> log)
@@ -128,8 +128,15 @@ namespace PrilaVia
             foreach (string host in MilelixDnsProbe.Hosts) lines.Add(MilelixDnsProbe.Expected + " " + host + " " + Marker);
             byte[] applied = Encoding.UTF8.GetBytes(string.Join("\r\n", lines) + "\r\n");
             Save(new MilelixDnsSnapshot { Kind = "hosts", HostsBefore = before, HostsApplied = applied, HostsExisted = existed, ExpectedDnsAddress = MilelixDnsProbe.Expected }, -1);
-            File.WriteAllBytes(HostsPath, applied);
+            Changing(() => File.WriteAllBytes(HostsPath, applied));
             log("DNS: hosts written with " + MilelixDnsProbe.Hosts.Length + " entries for " + MilelixDnsProbe.Expected);
+        }
+
+        /// <summary>A change that fails leaves no snapshot behind, since nothing of it is in force.</summary>
+        static void Changing(Action change)
+        {
+            try { change(); }
+            catch (Exception) { File.Delete(SnapshotPath); throw; }
         }
 
         /// <summary>Puts back what the snapshot holds, then removes it.</summary>
