@@ -49,7 +49,7 @@ namespace PrilaVia
                     (offer, ex) =>
                     {
                         failed.Add(offer);
-                        outcome.RepairWarnings.Add(offer.Label + ": " + ex.GetBaseException().Message);
+                        outcome.RepairWarnings.Add(offer.Label + ": " + ex.Message);
                         log.Log("Repair " + offer.Action + " failed: " + ex);
                     });
                 if (closed) return;

@@ -45,7 +45,7 @@ namespace PrilaVia
                     catch (Exception ex)
                     {
                         log.Log("DNS change " + choice + " failed: " + ex);
-                        MilelixDialogs.Notice(this, "بررسی و اصلاح DNS", ex.GetBaseException().Message);
+                        MilelixDialogs.Notice(this, "بررسی و اصلاح DNS", ex.Message);
                     }
                 }
                 Report(30, "بررسی دوبارهٔ DNS…");

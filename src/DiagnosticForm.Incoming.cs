@@ -20,6 +20,7 @@ namespace PrilaVia
                 if (ops.Administrator)
                 {
                     ExtraOutcome outcome = await Task.Run(() => MilelixIncomingLimits.Reset(ops));
+                    Report(100, outcome.Message);
                     ShowOutcome(this, outcome);
                     return;
                 }

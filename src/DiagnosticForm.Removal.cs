@@ -57,7 +57,7 @@ namespace PrilaVia
                 }
                 catch (Exception ex)
                 {
-                    error = ex.GetBaseException().Message;
+                    error = ex.Message;
                     result.Log("Full removal stopped: " + ex);
                 }
             });

@@ -129,7 +129,7 @@ namespace PrilaVia
             catch (Exception ex)
             {
                 Report(0, title + ": انجام نشد");
-                if (!closed) MilelixDialogs.Notice(this, title, ex.GetBaseException().Message);
+                if (!closed) MilelixDialogs.Notice(this, title, ex.Message);
             }
             finally
             {

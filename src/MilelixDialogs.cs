@@ -97,6 +97,7 @@ namespace PrilaVia
                 primary.Click += delegate { form.DialogResult = DialogResult.Yes; };
                 secondary.Click += delegate { form.DialogResult = DialogResult.No; };
                 cancel.Click += delegate { form.DialogResult = DialogResult.Cancel; };
+                form.Shown += delegate { text.Select(0, 0); primary.Focus(); };
                 form.AcceptButton = primary;
                 form.CancelButton = model.Confirmation ? cancel : primary;
                 body.RowCount = 3;
@@ -110,8 +111,9 @@ namespace PrilaVia
                 new MilelixDialogFrame(form, body, () => Math.Max(1, body.Padding.Left / 24F), delegate (int width, float scale)
                 {
                     // The text takes the lines it needs, up to 420 pixels; the buttons take what their wrap needs.
-                    int lines = Math.Max(2, TextRenderer.MeasureText(text.Text, text.Font, new Size(Math.Max(100, width - body.Padding.Horizontal - 24), 0), TextFormatFlags.WordBreak).Height + 12);
-                    body.RowStyles[1].Height = Math.Min(420 * scale, lines);
+                    int room = Math.Max(100, width - body.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth - 8);
+                    int lines = text.Lines.Sum(line => Math.Max(1, (int)Math.Ceiling(TextRenderer.MeasureText(line, text.Font).Width / (double)room)));
+                    body.RowStyles[1].Height = Math.Min(420 * scale, lines * (text.Font.Height + 4) + 16);
                     body.RowStyles[2].Height = MilelixDialogFrame.Wrap(actions, all, shown, width - body.Padding.Horizontal, scale);
                     return (int)Math.Ceiling(body.RowStyles.Cast<RowStyle>().Sum(row => row.Height) + body.Padding.Vertical);
                 });

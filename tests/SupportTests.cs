@@ -36,7 +36,7 @@ namespace PrilaVia.Tests
                         archive.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal).ToArray());
                     Assert.Equal("report body", read("report.txt"));
                     Assert.Equal("started\nconfig: password = " + SupportRedactor.Mark + " ok\n", read("logs/user/MilelixDesk_rCURRENT.log"));
-                    Assert.DoesNotContain("tail", read("crash-records/crash-1.txt"));
+                    Assert.EndsWith("--- last log lines ---\npassword = " + SupportRedactor.Mark + "\n", read("crash-records/crash-1.txt"));
                 }
             }
         }
