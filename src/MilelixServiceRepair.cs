@@ -90,6 +90,8 @@ namespace PrilaVia
             return null;
         }
 
+        internal string FindExecutable() { return new NativeMilelixServiceSetup(result.Log).FindExecutable(false); }
+
         /// <summary>The program installs its own service.</summary>
         internal void Install(string executable)
         {
@@ -131,7 +133,7 @@ namespace PrilaVia
             if (!service.Exists)
             {
                 if (!installMissing) throw new IOException("سرویس dalmeza\u200Cدسک نصب نیست.");
-                string executable = new NativeMilelixServiceSetup(delegate { }).FindExecutable(false);
+                string executable = repair.FindExecutable();
                 if (executable == null) throw new FileNotFoundException("dalmeza\u200Cدسک نصب نیست؛ سرویس آن نصب نشد.");
                 repair.Install(executable);
                 changed();

@@ -10,7 +10,7 @@ namespace PrilaVia.Tests
         sealed class Ops : IMilelixFinishOperations
         {
             internal string Exe = @"C:\Program Files\MilelixDesk\dorsandesk.exe";
-            internal bool Running, ElevatedOk, EnsureThrows;
+            internal bool Running, ElevatedOk;
             internal string ElevatedError;
             internal int LaunchFailures;
             internal readonly List<string> Calls = new List<string>();
@@ -19,7 +19,7 @@ namespace PrilaVia.Tests
 
             public string FindExecutable() { return Exe; }
             public bool ServiceRunning(string executable) { Calls.Add("running?"); return Running; }
-            public void EnsureService(string executable) { Calls.Add("ensure"); if (EnsureThrows) throw new IOException("سرویس نشد"); Running = true; }
+            public void EnsureService(string executable) { Calls.Add("ensure"); Running = true; }
             public bool EnsureServiceElevated(out string error) { Calls.Add("elevated"); error = ElevatedError; if (ElevatedOk) Running = true; return ElevatedOk; }
             public void WaitForServer() { Calls.Add("server"); }
             public bool WindowOpen() { return launches >= WindowAfter && launches > LaunchFailures; }
