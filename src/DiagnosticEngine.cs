@@ -15,22 +15,27 @@ namespace PrilaVia
         static readonly Regex ProductName = new Regex(@"^(?:MilelixDesk|dorsandesk)(?:\s|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         internal const string CrashWindow = "در هفت روز گذشته";
 
-        /// <summary>The MilelixDesk log folders of the service profiles that MilelixAppConfig.Locations walks.</summary>
-        internal static List<string> ServiceLogFolders()
+        /// <summary>
+        /// The Roaming folders of the service profiles that MilelixAppConfig.Locations walks: LocalService,
+        /// systemprofile (the real System32 one) and its 32-bit twin.
+        /// </summary>
+        internal static List<string> ServiceProfiles()
         {
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            List<string> folders = new List<string>();
-            if (string.IsNullOrWhiteSpace(windows)) return folders;
+            if (string.IsNullOrWhiteSpace(windows)) return new List<string>();
             string system32 = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
-            foreach (string profile in new[] {
+            return new List<string>
+            {
                 Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming"),
                 Path.Combine(windows, system32, "config", "systemprofile", "AppData", "Roaming"),
-                Path.Combine(windows, "SysWOW64", "config", "systemprofile", "AppData", "Roaming") })
-            {
-                string logs = Path.Combine(profile, "MilelixDesk", "log");
-                try { if (Directory.Exists(logs)) folders.Add(logs); } catch (Exception) { }
-            }
-            return folders;
+                Path.Combine(windows, "SysWOW64", "config", "systemprofile", "AppData", "Roaming")
+            };
+        }
+
+        /// <summary>The MilelixDesk log folders of the service profiles that exist.</summary>
+        internal static List<string> ServiceLogFolders()
+        {
+            return ServiceProfiles().Select(p => Path.Combine(p, "MilelixDesk", "log")).Where(Directory.Exists).ToList();
         }
 
         /// <summary>

@@ -58,12 +58,8 @@ namespace PrilaVia
             if (users != null && Directory.Exists(users))
                 foreach (string user in Directory.GetDirectories(users).Where(d => !MilelixDataFiles.IsLink(d)))
                     add(MilelixDataKind.User, "user-" + Path.GetFileName(user), Path.Combine(user, "AppData", "Roaming", "MilelixDesk"));
-            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            if (!string.IsNullOrEmpty(windows))
-            {
-                add(MilelixDataKind.LocalService, "localservice", Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming", "MilelixDesk"));
-                add(MilelixDataKind.LocalService, "systemprofile", Path.Combine(windows, Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32", "config", "systemprofile", "AppData", "Roaming", "MilelixDesk"));
-            }
+            foreach (string service in DiagnosticEngine.ServiceProfiles())
+                add(MilelixDataKind.LocalService, "service", Path.Combine(service, "MilelixDesk"));
             return roots;
         }
 
