@@ -46,7 +46,8 @@ namespace PrilaVia
             Action<MilelixDataKind, string, string> add = (kind, key, path) =>
             {
                 if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path) || MilelixDataFiles.IsLink(path)) return;
-                if (roots.Any(r => string.Equals(Path.GetFullPath(r.Path).TrimEnd('\\', '/'), Path.GetFullPath(path).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))) return;
+                // The same folder through two names (case, a trailing separator) is one root.
+                if (roots.Any(r => MilelixDataFiles.Inside(path, r.Path) && MilelixDataFiles.Inside(r.Path, path))) return;
                 roots.Add(new MilelixDataRoot { Kind = kind, Key = roots.Any(r => r.Key == key) ? key + "-" + roots.Count : key, Path = Path.GetFullPath(path) });
             };
             add(MilelixDataKind.MilelixDesk, "program", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MilelixDesk"));
