@@ -65,7 +65,10 @@ namespace PrilaVia
                     outcome.Scan = after;
                     ShowResults(after);
                     foreach (FreshRepairOffer o in FreshRepairPlanner.StillPresent(ran, after.Results))
+                    {
+                        failed.Add(o);
                         outcome.Warnings.Add(o.Label + ": پس از اصلاح هنوز برقرار است.");
+                    }
                 }
                 int problems, notes;
                 UnifiedSummary.Count(outcome, out problems, out notes);
@@ -86,7 +89,7 @@ namespace PrilaVia
             switch (offer.Action)
             {
                 case DiagnosticActionKind.RepairService:
-                    MilelixFinishOutcome finish = await Task.Run(() => RepairService(log));
+                    MilelixFinishOutcome finish = await Task.Run(() => Finish(MaintenanceSecurity.IsAdministrator, log));
                     if (finish.NeedsAttention) outcome.Warnings.Add(finish.Summary);
                     MilelixDialogs.Notice(this, offer.Label, finish.Summary);
                     break;
@@ -106,21 +109,9 @@ namespace PrilaVia
         }
 
         /// <summary>
-        /// The service repair, then the finish step. Without administrator rights the finish step asks
-        /// for them through its elevated helper, which repairs the service in the same way.
+        /// The finish step, which repairs the service; without administrator rights it asks for them
+        /// through its elevated helper.
         /// </summary>
-        internal static MilelixFinishOutcome RepairService(MaintenanceResult log)
-        {
-            bool administrator = MaintenanceSecurity.IsAdministrator;
-            if (administrator)
-            {
-                string executable = new NativeMilelixServiceSetup(log.Log).FindExecutable(false);
-                if (executable != null)
-                    MilelixServiceRepairFlow.Run(new NativeMilelixServiceRepair(log), true, () => log.Changed = true);
-            }
-            return Finish(administrator, log);
-        }
-
         internal static MilelixFinishOutcome Finish(bool administrator, MaintenanceResult log)
         {
             NativeMilelixFinishOperations ops = new NativeMilelixFinishOperations(administrator);

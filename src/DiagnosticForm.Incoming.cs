@@ -37,7 +37,8 @@ namespace PrilaVia
             MaintenanceResult log = new MaintenanceResult();
             log.CreateFolder("IncomingReset");
             NativeIncomingOps ops = new NativeIncomingOps(log);
-            if (!AskReset(null, MilelixIncomingLimits.Detect(ops))) return 0;
+            // Nothing reset is not reported as done: the exit code is not 0.
+            if (!AskReset(null, MilelixIncomingLimits.Detect(ops))) return 2;
             ExtraOutcome outcome = MilelixIncomingLimits.Reset(ops);
             ShowOutcome(null, outcome);
             return outcome.State == ExtraState.Attention ? 1 : 0;

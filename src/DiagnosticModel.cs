@@ -180,6 +180,8 @@ namespace PrilaVia
         internal string SubKey;
         internal string KeyName, DisplayName, DisplayVersion, InstallLocation, UninstallString, QuietUninstallString, DisplayIcon;
         internal bool WindowsInstaller;
+        /// <summary>An MSI registration: marked so, or uninstalled through msiexec.</summary>
+        internal bool Msi { get { return WindowsInstaller || (UninstallString ?? "").IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0; } }
     }
 
     internal sealed class MilelixUpdatePlan

@@ -198,8 +198,9 @@ namespace PrilaVia
     internal static class MilelixRegistryCleanup
     {
         /// <summary>
-        /// A registration is a candidate when neither its install folder nor its uninstaller exists.
-        /// strict keeps to the product's own registrations (the only ones the callers pass).
+        /// A registration is a candidate when neither its install folder nor its uninstaller exists;
+        /// an MSI registration only when its recorded folder is gone. strict keeps to the product's
+        /// own registrations (the only ones the callers pass).
         /// </summary>
         internal static RegistryCleanupScan Scan(IList<MilelixInstallationInfo> entries, bool strict)
         {
@@ -209,9 +210,9 @@ namespace PrilaVia
                 if (strict && !MilelixProcessCloser.IsMilelixName((i.DisplayName ?? "").Split(' ')[0])) { scan.Notes.Add("Skipped (not the product's own): " + i.RegistryPath); continue; }
                 bool folder = !string.IsNullOrWhiteSpace(i.InstallLocation) && Directory.Exists(i.InstallLocation);
                 string uninstaller = MilelixDataServicePause.ServiceExecutable(i.UninstallString);
-                bool msi = i.WindowsInstaller || (i.UninstallString ?? "").IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0;
-                // msiexec itself is always there; an MSI product counts as gone only with its folder gone.
-                bool program = folder || (!msi && !string.IsNullOrEmpty(uninstaller) && File.Exists(uninstaller));
+                // msiexec itself is always there; an MSI product counts as gone only with its recorded
+                // folder gone. Without one, its uninstall command runs and Windows Installer decides.
+                bool program = folder || (i.Msi ? string.IsNullOrWhiteSpace(i.InstallLocation) : !string.IsNullOrEmpty(uninstaller) && File.Exists(uninstaller));
                 if (program) continue;
                 scan.Candidates.Add(i);
                 scan.Notes.Add("Orphan registration (program gone): " + i.RegistryPath + " install=" + i.InstallLocation + " uninstall=" + i.UninstallString);

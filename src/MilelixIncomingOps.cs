@@ -64,8 +64,15 @@ namespace PrilaVia
             }
         }
 
-        public CommandResult RunOption(string exe, string arguments) { return NativeServerReach.RunPartial(exe, arguments, 30000); }
-        public CommandResult RunOptionAsSystem(string exe, string arguments) { return RunAsSystem(exe, arguments, result.Log); }
+        public CommandResult RunOption(string exe, string arguments) { return Run(() => NativeServerReach.RunPartial(exe, arguments, 30000)); }
+        public CommandResult RunOptionAsSystem(string exe, string arguments) { return Run(() => RunAsSystem(exe, arguments, result.Log)); }
+
+        /// <summary>A run that could not start gives no run (null), with the reason in the log.</summary>
+        CommandResult Run(Func<CommandResult> run)
+        {
+            try { return run(); }
+            catch (Exception ex) { result.Log("Option run did not start: " + ex.Message); return null; }
+        }
 
         /// <summary>
         /// Runs the command as SYSTEM through a one-off scheduled task whose batch file writes the
@@ -78,7 +85,7 @@ namespace PrilaVia
             string batch = Path.Combine(folder, name + ".cmd"), output = Path.Combine(folder, name + ".txt");
             string schtasks = NativeServerReach.System32("schtasks.exe");
             Directory.CreateDirectory(folder);
-            File.WriteAllText(batch, "@echo off\r\n\"" + exe + "\" " + arguments + " > \"" + output + "\" 2>&1\r\necho exit=%errorlevel%>> \"" + output + "\"\r\n", Encoding.Default);
+            File.WriteAllText(batch, "@echo off\r\n\"" + exe + "\" " + arguments + " > \"" + output + "\" 2>&1\r\n>> \"" + output + "\" echo exit=%errorlevel%\r\n", Encoding.Default);
             try
             {
                 CommandResult create = NativeServerReach.RunPartial(schtasks, "/Create /TN " + name + " /TR " + MilelixDeskUpdater.QuoteWindowsArgument("\"" + batch + "\"") + " /SC ONCE /ST 00:00 /RU SYSTEM /RL HIGHEST /F", 20000);

@@ -159,16 +159,24 @@ namespace PrilaVia
     {
         internal static readonly string[] StopKeys = { "stop-service", "stop-service-local" };
 
-        /// <summary>Clears the options and reads the config back; true when no readable copy still holds one.</summary>
+        /// <summary>
+        /// Clears the options and reads the config back; true when no readable copy still holds one,
+        /// false (with the reason logged) when the executable can't run or the key can't be read.
+        /// </summary>
         internal static bool Enable(string executable, Action<string> log)
         {
-            foreach (string key in StopKeys)
+            byte[] machine;
+            try
             {
-                CommandResult run = NativeServerReach.RunPartial(executable, "--option " + key + " \"\"", 30000);
-                if (MilelixEchoOption.NeedsSystem(run)) run = NativeIncomingOps.RunAsSystem(executable, "--option " + key + " \"\"", log);
-                log("In-app service option " + key + ": exit=" + run.ExitCode + "; " + run.Output.Trim());
+                foreach (string key in StopKeys)
+                {
+                    CommandResult run = NativeServerReach.RunPartial(executable, "--option " + key + " \"\"", 30000);
+                    if (MilelixEchoOption.NeedsSystem(run)) run = NativeIncomingOps.RunAsSystem(executable, "--option " + key + " \"\"", log);
+                    log("In-app service option " + key + ": exit=" + run.ExitCode + "; " + run.Output.Trim());
+                }
+                machine = MilelixAppConfig.MachineKey();
             }
-            byte[] machine = MilelixAppConfig.MachineKey();
+            catch (Exception ex) { log("In-app service options not cleared: " + ex.Message); return false; }
             bool cleared = true;
             foreach (AppConfigLocation location in MilelixAppConfig.SystemLocations())
             {

@@ -113,9 +113,11 @@ namespace PrilaVia.Tests
             {
                 MilelixInstallationInfo present = new MilelixInstallationInfo { DisplayName = "MilelixDesk 1.2", InstallLocation = t.Path, RegistryPath = "a" };
                 MilelixInstallationInfo gone = new MilelixInstallationInfo { DisplayName = "MilelixDesk", InstallLocation = Path.Combine(t.Path, "gone"), UninstallString = Path.Combine(t.Path, "gone", "u.exe"), RegistryPath = "b" };
-                MilelixInstallationInfo msi = new MilelixInstallationInfo { DisplayName = "MilelixDesk", WindowsInstaller = true, UninstallString = "MsiExec.exe /X{1}", RegistryPath = "c" };
+                MilelixInstallationInfo msi = new MilelixInstallationInfo { DisplayName = "MilelixDesk", UninstallString = "MsiExec.exe /X{1}", InstallLocation = Path.Combine(t.Path, "gone"), RegistryPath = "c" };
+                // No recorded folder: its uninstall command runs and Windows Installer decides.
+                MilelixInstallationInfo msiWithoutFolder = new MilelixInstallationInfo { DisplayName = "MilelixDesk", WindowsInstaller = true, UninstallString = "MsiExec.exe /X{1}", RegistryPath = "e" };
                 MilelixInstallationInfo uninstaller = new MilelixInstallationInfo { DisplayName = "MilelixDesk", UninstallString = "\"" + t.File("u.exe", "x") + "\" /S", RegistryPath = "d" };
-                RegistryCleanupScan scan = MilelixRegistryCleanup.Scan(new[] { present, gone, msi, uninstaller }, true);
+                RegistryCleanupScan scan = MilelixRegistryCleanup.Scan(new[] { present, gone, msi, msiWithoutFolder, uninstaller }, true);
                 Assert.Equal(new[] { gone, msi }, scan.Candidates.ToArray());
                 Assert.Equal(2, scan.Notes.Count);
             }

@@ -49,11 +49,15 @@ namespace PrilaVia.Tests
                 string toml = t.File("MilelixDesk2.toml", "[options]\r\n2fa = \"ABC DEF\"\r\napprove-mode = 'password'\r\nkey=xyz,other=1\r\napi-key = keep\r\n");
                 string bom = Path.Combine(t.Path, "bom.txt");
                 File.WriteAllBytes(bom, new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Encoding.UTF8.GetBytes("user host-7 salt: abc")).ToArray());
+                // A log copied while it is written: its last Persian character is cut.
+                byte[] cut = Encoding.UTF8.GetBytes("سلام\npassword = 'رمز'\nپایان");
+                File.WriteAllBytes(Path.Combine(t.Path, "cut.log"), cut.Take(cut.Length - 1).ToArray());
                 byte[] binary = { 0, 1, 2, (byte)'p', (byte)'a' };
                 File.WriteAllBytes(Path.Combine(t.Path, "b.bin"), binary);
                 SupportRedactor.RedactFolder(t.Path, new[] { "host-7" });
                 Assert.Equal("[options]\r\n2fa = " + SupportRedactor.Mark + "\r\napprove-mode = 'password'\r\nkey=" + SupportRedactor.Mark + ",other=1\r\napi-key = keep\r\n", File.ReadAllText(toml));
                 Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Encoding.UTF8.GetBytes("user " + SupportRedactor.Mark + " salt: " + SupportRedactor.Mark)).ToArray(), File.ReadAllBytes(bom));
+                Assert.Equal(Encoding.UTF8.GetBytes("سلام\npassword = " + SupportRedactor.Mark + "\nپایا").Concat(cut.Skip(cut.Length - 2).Take(1)).ToArray(), File.ReadAllBytes(Path.Combine(t.Path, "cut.log")));
                 Assert.Equal(binary, File.ReadAllBytes(Path.Combine(t.Path, "b.bin")));
             }
         }
