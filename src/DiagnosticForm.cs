@@ -170,7 +170,7 @@ namespace PrilaVia
 
         private static Color ToneColor(SummaryTone tone)
         {
-            return tone == SummaryTone.Problems ? Color.FromArgb(176, 42, 55) : tone == SummaryTone.Notes ? Color.FromArgb(153, 102, 0) : Color.FromArgb(25, 135, 84);
+            return tone == SummaryTone.Problems ? MilelixDialogs.ErrorTone : tone == SummaryTone.Notes ? MilelixDialogs.WarningTone : MilelixDialogs.HealthyTone;
         }
     }
 }

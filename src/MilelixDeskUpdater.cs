@@ -33,7 +33,7 @@ namespace PrilaVia
                 Match code = ProductCode.Match(i.KeyName ?? "");
                 if (!code.Success && (i.UninstallString ?? "").IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0)
                     code = ProductCode.Match(i.UninstallString);
-                if ((i.WindowsInstaller || (i.UninstallString ?? "").IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) && code.Success)
+                if (i.Msi && code.Success)
                 {
                     commands.Add(new UninstallCommand { FileName = NativeServerReach.System32("msiexec.exe"), Arguments = "/x " + code.Value + " /qn /norestart", Description = description });
                     continue;

@@ -20,6 +20,7 @@ namespace PrilaVia
         internal static readonly Color Ink = Color.FromArgb(33, 37, 41);
         internal static readonly Color Background = Color.FromArgb(248, 249, 250);
         static readonly Color Accent = Color.FromArgb(13, 110, 253);
+        internal static readonly Color ErrorTone = Color.FromArgb(176, 42, 55), WarningTone = Color.FromArgb(153, 102, 0), HealthyTone = Color.FromArgb(25, 135, 84);
 
         internal static TableLayoutPanel Table(int columns)
         {
@@ -83,8 +84,7 @@ namespace PrilaVia
                     ScrollBars = ScrollBars.Vertical,
                     Text = Body(model)
                 };
-                Color tone = model.Tone == DialogTone.Error ? Color.FromArgb(176, 42, 55)
-                    : model.Tone == DialogTone.Warning ? Color.FromArgb(153, 102, 0) : Ink;
+                Color tone = model.Tone == DialogTone.Error ? ErrorTone : model.Tone == DialogTone.Warning ? WarningTone : Ink;
                 Label title = new Label { Text = model.Title ?? "", Font = MilelixTheme.UiFont(12f, FontStyle.Bold), ForeColor = tone, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
                 TableLayoutPanel actions = Table(1);
                 Button primary = Button(string.IsNullOrEmpty(model.PrimaryText) ? "تأیید" : model.PrimaryText, true);

@@ -319,13 +319,9 @@ namespace PrilaVia
         /// <summary>No MilelixDesk process may still run.</summary>
         internal static void RequireNoRunningMilelix()
         {
-            int me = Process.GetCurrentProcess().Id;
-            List<string> running = new List<string>();
-            foreach (Process p in Process.GetProcesses())
-                using (p)
-                    try { if (p.Id != me && MilelixProcessCloser.IsMilelixName(p.ProcessName)) running.Add(p.ProcessName + " (" + p.Id + ")"); }
-                    catch (Exception) { }
-            if (running.Count > 0) throw new IOException("درسان\u200Cدسک هنوز اجرا است: " + string.Join("، ", running.ToArray()));
+            string[] running = new NativeMilelixProcessOperations(new MilelixInstallationInfo[0], delegate { }).List()
+                .Select(p => p.Name + " (" + p.Id + ")").ToArray();
+            if (running.Length > 0) throw new IOException("درسان\u200Cدسک هنوز اجرا است: " + string.Join("، ", running));
         }
 
         /// <summary>Starts the paused services again unless PreserveStopped; failures go to RestoreFailures.</summary>

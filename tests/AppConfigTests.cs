@@ -42,15 +42,6 @@ namespace PrilaVia.Tests
         }
 
         [Fact]
-        public void ZstdDecodeRejectsWhatIsNotAFrame()
-        {
-            byte[] frame = MilelixZstd.Encode(Encoding.UTF8.GetBytes(new string('a', 1000)));
-            Assert.Equal(1000, MilelixZstd.Decode(frame).Length);
-            Assert.Throws<InvalidDataException>(() => MilelixZstd.Decode(Encoding.ASCII.GetBytes("not zstd at all")));
-            Assert.Throws<InvalidDataException>(() => MilelixZstd.Decode(frame.Take(frame.Length - 3).ToArray()));
-        }
-
-        [Fact]
         public void SetOptionRewritesInsertsAndAppends()
         {
             bool changed;

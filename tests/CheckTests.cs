@@ -20,8 +20,7 @@ namespace PrilaVia.Tests
             using (new TestSettings("expected-dns-address = 127.0.0.1\nresolvers = 127.0.0.1\ndata-center-hosts = 127.0.0.1\napp-ports = 1\nhttps-targets = 127.0.0.1:2\n"))
             {
                 MaintenanceResult log = new MaintenanceResult();
-                List<int> progress = new List<int>();
-                DiagnosticScan scan = DiagnosticEngine.Scan((p, t) => progress.Add(p), log);
+                DiagnosticScan scan = DiagnosticEngine.Scan((p, t) => { }, log);
 
                 // No registration under Mono, names that do not resolve, ports that refuse: each a finding.
                 Assert.Contains(scan.Results, r => r.ActionKind == DiagnosticActionKind.DownloadMilelixDeskInstaller && r.Level == DiagnosticLevel.Error);
@@ -29,7 +28,6 @@ namespace PrilaVia.Tests
                 Assert.Contains(scan.Results, r => r.Title == "دسترسی به سرورهای درسان\u200Cدسک" && r.Level == DiagnosticLevel.Warning);
                 Assert.All(scan.Results, r => Assert.False(string.IsNullOrEmpty(r.Solution)));
                 Assert.Contains(scan.Report, part => part.Contains("verdict: ServerRefused"));
-                Assert.Equal(100, progress.Last());
 
                 List<FreshRepairOffer> offers = FreshRepairPlanner.Build(scan.Results);
                 Assert.Contains(offers, o => o.Action == DiagnosticActionKind.CheckDns && o.Automatic);

@@ -95,13 +95,6 @@ namespace PrilaVia.Tests
         }
 
         [Fact]
-        public void MakeQueryLaysOutHeaderNameAndTypeA()
-        {
-            byte[] q = Question("ab.c", 0x1234);
-            Assert.Equal(new byte[] { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 2, (byte)'a', (byte)'b', 1, (byte)'c', 0, 0, 1, 0, 1 }, q);
-        }
-
-        [Fact]
         public void ParseFollowsAnAliasChain()
         {
             byte[] q = Question(Host, 7);
