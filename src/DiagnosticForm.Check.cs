@@ -44,7 +44,7 @@ namespace PrilaVia
                 else selected = offers;
 
                 List<FreshRepairOffer> failed = new List<FreshRepairOffer>();
-                List<FreshRepairOffer> manual = await FreshRepairQueue.Run(selected, () => !closed,
+                List<FreshRepairOffer> ran = await FreshRepairQueue.Run(selected, () => !closed,
                     offer => Execute(offer, outcome, log),
                     (offer, ex) =>
                     {
@@ -53,12 +53,12 @@ namespace PrilaVia
                         log.Log("Repair " + offer.Action + " failed: " + ex);
                     });
                 if (closed) return;
+                List<FreshRepairOffer> manual = selected.Where(o => !o.Automatic).ToList();
                 if (manual.Count > 0)
                     MilelixDialogs.Notice(this, "راهنمای موارد دستی", string.Join(Environment.NewLine + Environment.NewLine,
                         manual.Select(o => o.Label + ":" + Environment.NewLine + string.Join(Environment.NewLine,
                             o.Findings.Select(f => "• " + f.Title + " — " + f.Solution).ToArray())).ToArray()));
 
-                List<FreshRepairOffer> ran = selected.Where(o => o.Automatic).ToList();
                 if (ran.Count > 0)
                 {
                     DiagnosticScan after = await Task.Run(() => DiagnosticEngine.Scan(Report, log));

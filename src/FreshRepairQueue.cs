@@ -28,13 +28,13 @@ namespace PrilaVia
                 }
                 if (!offer.Automatic)
                 {
-                    done.Add(offer);
                     continue;
                 }
                 try
                 {
                     // Fixes are awaited one at a time, so two repairs never run together.
                     await execute(offer);
+                    done.Add(offer);
                 }
                 catch (Exception ex)
                 {

@@ -523,7 +523,8 @@ namespace PrilaVia
         /// <summary>
         /// True when a provider / callout / filter name is a built-in one that needs no warning: a
         /// Microsoft provider, a BFE / IPsec / WFP built-in, or a Windows service. The check is on the
-        /// NAME and then the description, and a missing name counts as built-in.
+        /// NAME and then the description, without the platform's own name, and a missing name counts
+        /// as built-in.
         /// </summary>
         internal static bool IsMicrosoftWfp(string name, string description)
         {
@@ -532,9 +533,9 @@ namespace PrilaVia
             // never reported.
             if (n.Length == 0) return true;
             if (MicrosoftWfp.IsMatch(n)) return true;
-            // A description match alone is enough, so a provider whose description mentions
-            // Windows is treated as built-in whatever its name.
-            return MicrosoftWfp.IsMatch(description ?? "");
+            // A description match alone is enough, but the platform's own name says nothing of the
+            // vendor: a third-party provider's description names the platform it plugs into.
+            return MicrosoftWfp.IsMatch(WfpPlatform.Replace(description ?? "", ""));
         }
 
         /// <summary>
@@ -545,6 +546,10 @@ namespace PrilaVia
             @"microsoft|windows|\bbuilt-?in\b|\bbfe\b|\bipsec\b|\bikeext\b|\bauthip\b|teredo"
             + @"|edge traversal|port scanning prevention|tcp ?chimney|\bmpssvc\b|\bwscsvc\b"
             + @"|\bdefender\b|hyper-?v|\bvmswitch\b|\bhttp\.sys\b",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        private static readonly Regex WfpPlatform = new Regex(
+            @"(?:microsoft\s+)?windows\s+filtering\s+platform",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>

@@ -83,12 +83,12 @@ namespace PrilaVia.Tests
             FreshRepairOffer manual = FreshRepairPlanner.Build(new[] { R(DiagnosticLevel.Error, DiagnosticActionKind.FirewallSettings) })[0];
             List<DiagnosticActionKind> ran = new List<DiagnosticActionKind>();
             List<FreshRepairOffer> failed = new List<FreshRepairOffer>();
-            List<FreshRepairOffer> left = await FreshRepairQueue.Run(new[] { service, manual, dns }, () => true,
+            List<FreshRepairOffer> done = await FreshRepairQueue.Run(new[] { service, manual, dns }, () => true,
                 o => { ran.Add(o.Action); if (o == service) throw new IOException("x"); return Task.CompletedTask; },
                 (o, ex) => failed.Add(o));
             Assert.Equal(new[] { DiagnosticActionKind.RepairService, DiagnosticActionKind.CheckDns }, ran.ToArray());
             Assert.Same(service, failed.Single());
-            Assert.Same(manual, left.Single());
+            Assert.Same(dns, done.Single());
 
             int calls = 0;
             await FreshRepairQueue.Run(new[] { service, dns }, () => calls++ == 0, o => { ran.Add(o.Action); return Task.CompletedTask; }, (o, ex) => { });
@@ -145,7 +145,7 @@ namespace PrilaVia.Tests
         public void ThirdPartyProvidersCountsTheirFiltersAndSkipsMicrosoft()
         {
             string xml = @"<wfpstate><providers>
-<item><providerKey>{A}</providerKey><displayData><name>Acme Shield</name><description>x</description></displayData></item>
+<item><providerKey>{A}</providerKey><displayData><name>Acme Shield</name><description>Acme filter for the Microsoft Windows Filtering Platform</description></displayData></item>
 <item><providerKey>{M}</providerKey><displayData><name>Microsoft Corporation</name></displayData></item>
 </providers><callouts>
 <item><providerKey>{A}</providerKey><displayData><name>c1</name></displayData></item>
