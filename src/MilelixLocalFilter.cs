@@ -751,9 +751,10 @@ namespace PrilaVia
         /// <summary>`onlyHttps` keeps the older two-argument callers behind the old wording.</summary>
         internal static string EvidenceText(LocalFilterFacts f, IEnumerable<RouteEntry> routes, bool onlyHttps)
         {
-            // true maps to NetworkPortFilter and false to None, with no probes, so a LocalFilter
-            // paragraph can never come from this overload.
-            return EvidenceText(f, routes, onlyHttps ? ReachBlock.NetworkPortFilter : ReachBlock.None, null);
+            // true maps to LocalFilter when the facts list a likely blocker, as in Classify, else to
+            // NetworkPortFilter; false maps to None. There are no probes.
+            return EvidenceText(f, routes, !onlyHttps ? ReachBlock.None
+                : f.Suspects.Count > 0 ? ReachBlock.LocalFilter : ReachBlock.NetworkPortFilter, null);
         }
 
         /// <summary>

@@ -138,7 +138,8 @@ namespace PrilaVia
                 using (ManagementObjectSearcher s = new ManagementObjectSearcher("root\\cimv2", "SELECT Name, DisplayName FROM Win32_Service WHERE State = 'Running'"))
                 {
                     s.Options.Timeout = TimeSpan.FromSeconds(8);
-                    foreach (ManagementObject o in s.Get())
+                    using (ManagementObjectCollection rows = s.Get())
+                    foreach (ManagementObject o in rows)
                         using (o)
                         {
                             string name = Convert.ToString(o["Name"], CultureInfo.InvariantCulture);
