@@ -230,14 +230,14 @@ namespace PrilaVia
         void VerifyAbsent();
     }
 
-    internal interface IEchoOps
+    internal interface IConfigCopyOps
     {
         List<AppConfigLocation> Locations();
         byte[] Read(string path);
         void Log(string text);
     }
 
-    internal interface IIncomingOps : IEchoOps
+    internal interface IIncomingOps : IConfigCopyOps
     {
         byte[] Key();
         bool? ExecutableIs64();

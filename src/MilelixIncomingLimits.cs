@@ -499,7 +499,7 @@ namespace PrilaVia
             internal string Error;
         }
 
-        internal static List<Copy> ReadCopies(IEchoOps ops, byte[] key)
+        internal static List<Copy> ReadCopies(IConfigCopyOps ops, byte[] key)
         {
             List<Copy> copies = new List<Copy>();
             foreach (AppConfigLocation location in ops.Locations() ?? new List<AppConfigLocation>())
@@ -692,7 +692,7 @@ namespace PrilaVia
                     // later key goes straight to RunOptionAsSystem. The key that caused the switch
                     // is run a second time as SYSTEM.
                     CommandResult run = needToStart ? ops.RunOptionAsSystem(executable, arguments) : ops.RunOption(executable, arguments);
-                    if (!needToStart && MilelixEchoOption.NeedsSystem(run))
+                    if (!needToStart && MilelixOptionRun.NeedsSystem(run))
                     {
                         needToStart = true;
                         run = ops.RunOptionAsSystem(executable, arguments);
@@ -701,7 +701,7 @@ namespace PrilaVia
                         (run == null ? "-" : run.ExitCode.ToString(CultureInfo.InvariantCulture)) +
                         "; output=" + (run == null ? "" : (run.Output ?? "").Trim()));
                     // The refusal note is added once, however many keys were refused.
-                    if (MilelixEchoOption.Refused(run) && !issues.Contains("فرمان --option پذیرفته نشد")) issues.Add("فرمان --option پذیرفته نشد");
+                    if (MilelixOptionRun.Refused(run) && !issues.Contains("فرمان --option پذیرفته نشد")) issues.Add("فرمان --option پذیرفته نشد");
                 }
             }
 

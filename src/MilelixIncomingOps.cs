@@ -8,7 +8,7 @@ using System.Threading;
 namespace PrilaVia
 {
     /// <summary>What a `--option` run of MilelixDesk told: whether it wants SYSTEM, whether it was refused.</summary>
-    internal static class MilelixEchoOption
+    internal static class MilelixOptionRun
     {
         /// <summary>The app answered that the option can only be set by the SYSTEM account.</summary>
         internal static bool NeedsSystem(CommandResult run)

@@ -171,7 +171,7 @@ namespace PrilaVia
                 foreach (string key in StopKeys)
                 {
                     CommandResult run = NativeServerReach.RunPartial(executable, "--option " + key + " \"\"", 30000);
-                    if (MilelixEchoOption.NeedsSystem(run)) run = NativeIncomingOps.RunAsSystem(executable, "--option " + key + " \"\"", log);
+                    if (MilelixOptionRun.NeedsSystem(run)) run = NativeIncomingOps.RunAsSystem(executable, "--option " + key + " \"\"", log);
                     log("In-app service option " + key + ": exit=" + run.ExitCode + "; " + run.Output.Trim());
                 }
                 machine = MilelixAppConfig.MachineKey();

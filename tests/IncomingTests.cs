@@ -171,13 +171,13 @@ namespace PrilaVia.Tests
         }
 
         [Fact]
-        public void EchoOptionReadsTheRun()
+        public void OptionRunTellsSystemAndRefusal()
         {
-            Assert.True(MilelixEchoOption.NeedsSystem(new CommandResult { ExitCode = 1, Output = "Please run as SYSTEM" }));
-            Assert.False(MilelixEchoOption.NeedsSystem(null));
-            Assert.True(MilelixEchoOption.Refused(null));
-            Assert.True(MilelixEchoOption.Refused(new CommandResult { TimedOut = true }));
-            Assert.False(MilelixEchoOption.Refused(new CommandResult()));
+            Assert.True(MilelixOptionRun.NeedsSystem(new CommandResult { ExitCode = 1, Output = "Please run as SYSTEM" }));
+            Assert.False(MilelixOptionRun.NeedsSystem(null));
+            Assert.True(MilelixOptionRun.Refused(null));
+            Assert.True(MilelixOptionRun.Refused(new CommandResult { TimedOut = true }));
+            Assert.False(MilelixOptionRun.Refused(new CommandResult()));
         }
     }
 }
