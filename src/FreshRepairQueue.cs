@@ -21,8 +21,7 @@ namespace PrilaVia
             {
                 // Checked before every offer. Once it returns false, the remaining offers are
                 // skipped.
-                bool proceed = current();
-                if (!proceed)
+                if (!current())
                 {
                     break;
                 }

@@ -20,10 +20,10 @@ namespace PrilaVia
 
         internal static string Caption(int number, string text)
         {
-            string number2 = new string(number.ToString(CultureInfo.InvariantCulture)
+            string digits = new string(number.ToString(CultureInfo.InvariantCulture)
                 .Select(c => (char)(0x06F0 + (c - '0'))).ToArray());
             // A tatweel (U+0640) between the number and the text.
-            return number2 + " ـ " + text;
+            return digits + " ـ " + text;
         }
 
         // The handler guards on the exact prefix, so a later rewrite of the text
@@ -33,7 +33,7 @@ namespace PrilaVia
             // The caption with empty text is the bare prefix: the digits, a space, the tatweel and
             // a space.
             string prefix = Caption(number, "");
-            EventHandler numbered = (param0, param1) => {
+            EventHandler numbered = (sender, e) => {
                 if (!button.Text.StartsWith(prefix, StringComparison.Ordinal)) {
                     // Setting Text raises TextChanged again; the second pass finds the prefix, so
                     // it does not recurse further.
@@ -65,9 +65,9 @@ namespace PrilaVia
         // Tool-strip actions: numbers 5..13.
         internal static bool IsTool(MilelixButtonId action)
         {
-            // The bounds are enum values; renumbering the enum moves which actions count as tools.
-            return (int)action >= 5
-                && (int)action <= 13;
+            // The bounds are the first and last tool-strip actions.
+            return action >= MilelixButtonId.CheckDns
+                && action <= MilelixButtonId.InstallerFolder;
         }
 
         // Whether the text already quotes a numbered tool-strip action. The key
@@ -105,11 +105,11 @@ namespace PrilaVia
                     foreach (Form candidate in Application.OpenForms.Cast<Form>().ToArray()) {
                         DiagnosticForm diagnostic = candidate as DiagnosticForm;
                         if (diagnostic != null && !diagnostic.IsDisposed
-                            && diagnostic.InvokeRequired == false) {
+                            && !diagnostic.InvokeRequired) {
                             diagnostic.ShowTools();
                         }
                     }
-                } catch (System.InvalidOperationException) {
+                } catch (InvalidOperationException) {
                 }
             }
             return "دکمه " + Number(action) + " «" + Label(action) + "»";

@@ -135,7 +135,7 @@ namespace PrilaVia
                 }
                 string key = line.Substring(0, colon).Trim();
                 // The first occurrence of a key wins; later duplicates are ignored.
-                if (record.Fields.ContainsKey(key) == false) {
+                if (!record.Fields.ContainsKey(key)) {
                     record.Fields[key] = line.Substring(colon + 2).Trim();
                 }
             }
@@ -272,8 +272,8 @@ namespace PrilaVia
             string name = slash >= 0 ? path.Substring(slash + 1) : path;
             // Drops a ":line:column" suffix: "src\main.rs:42:7" gives "main.rs". A colon at the
             // very start is kept.
-            int address = name.IndexOf(':');
-            return address > 0 ? name.Substring(0, address) : name;
+            int colon = name.IndexOf(':');
+            return colon > 0 ? name.Substring(0, colon) : name;
         }
 
         static string Short(string text, int max)

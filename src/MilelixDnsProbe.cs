@@ -34,7 +34,7 @@ namespace PrilaVia
             var resolverTasks=Resolvers.SelectMany(r=>Hosts.Select(h=>Task.Run(()=>Query(r,h)))).ToArray();
             // Every lookup catches its own errors, so Result does not throw. Resolver answers are
             // grouped by resolver, in Hosts order.
-            Task.WaitAll(systemTasks.Cast<Task>().Concat(resolverTasks).ToArray());
+            Task.WaitAll(systemTasks.Concat(resolverTasks).ToArray());
             return new MilelixDnsScan{SystemAnswers=systemTasks.Select(t=>t.Result).ToArray(),ResolverAnswers=resolverTasks.Select(t=>t.Result).ToArray()};
         }
 

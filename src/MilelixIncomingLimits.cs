@@ -134,9 +134,8 @@ namespace PrilaVia
         internal static Whitelist ParseWhitelist(string value)
         {
             Whitelist r = new Whitelist();
-            foreach (string piece in (value ?? "").Split(','))
+            foreach (string e in (value ?? "").Split(','))
             {
-                string e = piece;
                 if (e.Length == 0) continue;
                 if (e == "0.0.0.0") r.All = true;
                 else if (IsIpOrCidr(e)) r.Valid.Add(e);
@@ -725,8 +724,8 @@ namespace PrilaVia
                     // merged plan, so only keys still limiting this copy change.
                     foreach (KeyValuePair<string, string> kv in ResetPlan(Analyze(c.Config, ui)))
                     {
-                        bool found;
-                        text = MilelixAppConfig.SetOption(text, kv.Key, kv.Value, out found);
+                        bool changed;
+                        text = MilelixAppConfig.SetOption(text, kv.Key, kv.Value, out changed);
                     }
                     // Keeps the copy's original encryption state.
                     byte[] bytes = MilelixAppConfig.Encode(text, c.Encrypted, key);

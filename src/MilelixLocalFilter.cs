@@ -150,7 +150,7 @@ namespace PrilaVia
             // A null f is replaced with a fresh object so that the reads below have something to
             // read.
             f = f ?? new LocalFilterFacts();
-            var sl = f.Suspects;
+            var suspects = f.Suspects;
             var apps = (appProbes ?? new ReachProbe[0]).Where(p => p != null && !p.DnsFailed).ToList();
             // This repeats Classify's DNS filter so that both agree. It picks the LocalFilter
             // wording: the 10013 sentence when every sample was refused by Windows, otherwise the
@@ -180,9 +180,9 @@ namespace PrilaVia
                                 + "\u0631\u0648\u06cc \u0647\u0645\u06cc\u0646 \u0631\u0627\u06cc\u0627\u0646\u0647 "
                                 + "\u0622\u0646\u200c\u0647\u0627 \u0631\u0627 \u0645\u06cc\u200c\u0628\u0646\u062f"
                                 + "\u062f.")
-                        + (sl.Count > 0
+                        + (suspects.Count > 0
                             ? " \u0639\u0627\u0645\u0644 \u0627\u062d\u062a\u0645\u0627\u0644\u06cc: "
-                                + Names(sl, 3) + "."
+                                + Names(suspects, 3) + "."
                             : "");
                 case ReachBlock.NetworkPortFilter:
                     return "\u0639\u0644\u062a: \u062f\u0631\u06af\u0627\u0647\u200c\u0647\u0627\u06cc "
@@ -237,19 +237,19 @@ namespace PrilaVia
             ReachBlock b, LocalFilterFacts f)
         {
             f = f ?? new LocalFilterFacts();
-            var sl = f.Suspects;
+            var suspects = f.Suspects;
             // This ports-and-range clause is shared by the LocalFilter, NetworkPortFilter and
             // NoInternet steps.
-            const string rd = "خروجی TCP و UDP به 203.0.113.0/24 روی درگاه\u200cهای "
-                + Ports + "";
+            const string outbound = "خروجی TCP و UDP به 203.0.113.0/24 روی درگاه\u200cهای "
+                + Ports;
             switch (b)
             {
-                // The first step names only sl[0], the suspect that the evidence text lists as
+                // The first step names only suspects[0], the suspect that the evidence text lists as
                 // most likely.
                 case ReachBlock.LocalFilter:
                     return "\u06f1. "
-                        + (sl.Count > 0
-                            ? "\u00ab" + sl[0] + "\u00bb \u0631\u0627"
+                        + (suspects.Count > 0
+                            ? "\u00ab" + suspects[0] + "\u00bb \u0631\u0627"
                                 + " \u06cc\u06a9 \u0628\u0627\u0631 \u06a9\u0627\u0645\u0644 "
                                 + "\u062e\u0627\u0645\u0648\u0634 \u06cc\u0627 \u0642\u0637\u0639 \u06a9\u0646\u06cc\u062f"
                             : "\u0622\u0646\u062a\u06cc\u200c"
@@ -274,7 +274,7 @@ namespace PrilaVia
                         + "\u0633\u06a9 \u0631\u0627 "
                         + "\u00ab\u0645\u062c\u0627\u0632 / "
                         + "\u0627\u0633\u062a\u062b\u0646\u0627\u00bb "
-                        + "\u06a9\u0646\u06cc\u062f (" + rd
+                        + "\u06a9\u0646\u06cc\u062f (" + outbound
                         + ") \u0648 "
                         + "\u0628\u0631\u0646\u0627\u0645\u0647 "
                         + "\u0631\u0627 "
@@ -323,7 +323,7 @@ namespace PrilaVia
                         + "\u0627\u06cc\u0646\u062a\u0631\u0646\u062a"
                         + "\u200c\u062f\u0647\u0646\u062f\u0647 "
                         + "\u0628\u062e\u0648\u0627\u0647\u06cc\u062f "
-                        + rd + " "
+                        + outbound + " "
                         + "\u0631\u0627 "
                         + "\u0628\u0627\u0632 "
                         + "\u06a9\u0646\u062f. "
@@ -413,7 +413,7 @@ namespace PrilaVia
                         + "\u0627\u062c\u0631\u0627 "
                         + "\u06a9\u0646\u06cc\u062f."
                         + (ViaProxy(f)
-                            ? " در شبکهٔ اداری، مسئول شبکه باید " + rd
+                            ? " در شبکهٔ اداری، مسئول شبکه باید " + outbound
                                 + " را بدون پراکسی باز کند."
                             : "");
                 case ReachBlock.ServerRefused:
@@ -469,15 +469,15 @@ namespace PrilaVia
                 + "\u0647\u0645\u06cc\u0646 "
                 + "\u0633\u06cc\u0633\u062a\u0645.";
             // A null f gives an empty list and so the wording for no known filtering software.
-            var sl = f == null ? new List<string>() : f.Suspects;
-            return sl.Count > 0
+            var suspects = f == null ? new List<string>() : f.Suspects;
+            return suspects.Count > 0
                 ? basis + " \u0639\u0627\u0645\u0644 "
                     + "\u0627\u062d\u062a\u0645\u0627\u0644\u06cc "
                     + "\u0631\u0648\u06cc "
                     + "\u0627\u06cc\u0646 "
                     + "\u0631\u0627\u06cc\u0627\u0646\u0647: "
                     + string.Join("\u060c ",
-                        sl.Take(6).ToArray())
+                        suspects.Take(6).ToArray())
                     + "."
                 : basis + " نرم\u200cافزار فیلترکنندهٔ شناخته\u200cشده\u200cای روی این رایانه پیدا نشد؛ اگر در آن هم نبود، فایروال مودم یا شبکهٔ محل همین درگاه\u200cها را بسته است.";
         }
@@ -485,7 +485,7 @@ namespace PrilaVia
         /// <summary>The one remedy that covers EITHER finding, since the classifier cannot name which one.</summary>
         internal static string VerdictSteps(LocalFilterFacts f)
         {
-            const string rd = "\u062f\u0631 \u0622\u0646\u062a\u06cc\u200c\u0648\u06cc\u0631\u0648\u0633 / "
+            const string remedy = "\u062f\u0631 \u0622\u0646\u062a\u06cc\u200c\u0648\u06cc\u0631\u0648\u0633 / "
                 + "\u0641\u0627\u06cc\u0631\u0648\u0627\u0644 / VPN \u0627\u06cc\u0646 "
                 + "\u0631\u0627\u06cc\u0627\u0646\u0647\u060c "
                 + "\u062e\u0631\u0648\u062c\u06cc TCP \u0648 UDP "
@@ -512,10 +512,10 @@ namespace PrilaVia
                 + "\u06a9\u0646\u06cc\u062f).";
             // The VPN/proxy sentence is added only when an active VPN or proxy was found.
             return f != null && f.ActiveVpnProxy.Count > 0
-                ? rd + " VPN / "
+                ? remedy + " VPN / "
                     + "پراکسی روشن است: یک بار آن را خاموش کنید "
                     + "و دوباره امتحان کنید."
-                : rd;
+                : remedy;
         }
 
         // ----- which WFP providers belong to NO security suite --------------------
