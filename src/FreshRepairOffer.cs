@@ -1,13 +1,5 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.Linq;
-using System.Management;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 namespace PrilaVia
 {

@@ -5,15 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
-using System.Management;
-using System.Windows.Forms;
-using System.IO.Compression;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 
 namespace PrilaVia
 {

@@ -3,26 +3,15 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Globalization;
-using System.Resources;
-using System.ComponentModel;
-using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Windows.Forms;
 using System.Net;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 using Chaos.NaCl;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.IO.Compression;
 using System.Management;
 
 namespace PrilaVia
